@@ -1,0 +1,10 @@
+using ImprovedSetup.Core.Common.Wrapper.DataRequest;
+
+namespace ImprovedSetup.Utilities.Http
+{
+    public class UpgradeResponseWrapper
+    {
+        public JsonUpgradeResponse Response { get; set; }
+        public bool InstitutionIdExists { get; set; }
+    }
+}
