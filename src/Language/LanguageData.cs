@@ -21,17 +21,17 @@ namespace ImprovedSetup.Language
             UpdatingMainState = resourceManager.GetString("UpdatingMainState");
             FinalizingUpdateInformation = resourceManager.GetString("FinalizingUpdateInformation");
             InitializingMainState = resourceManager.GetString("InitializingMainState");
-            CheckingAppsAnywhereStatusMainState = resourceManager.GetString("CheckingAppsAnywhereStatusMainState");
-            CheckingAppsAnywhereStatusInformation = resourceManager.GetString("CheckingAppsAnywhereStatusInformation");
+            CheckingJallaTiaStatusMainState = resourceManager.GetString("CheckingJallaTiaStatusMainState");
+            CheckingJallaTiaStatusInformation = resourceManager.GetString("CheckingJallaTiaStatusInformation");
             CheckingForUpdateMainState = resourceManager.GetString("CheckingForUpdateMainState");
-            AppsAnywhereNotFoundInformation = resourceManager.GetString("AppsAnywhereNotFoundInformation");
+            JallaTiaNotFoundInformation = resourceManager.GetString("JallaTiaNotFoundInformation");
             UpdateAlreadyInProgressStateMainState = resourceManager.GetString("UpdateAlreadyInProgressStateMainState");
             UpdateAlreadyInProgressStateInformation = resourceManager.GetString("UpdateAlreadyInProgressStateInformation");
             UpdateAlreadyInProgressStateAdditionalInformation = resourceManager.GetString("UpdateAlreadyInProgressStateAdditionalInformation");
             RunningUpdaterInformation = resourceManager.GetString("RunningUpdaterInformation");
-            InstallingAppsAnywhereMainState = resourceManager.GetString("InstallingAppsAnywhereMainState");
+            InstallingJallaTiaMainState = resourceManager.GetString("InstallingJallaTiaMainState");
             DownloadingSetupFileInformation = resourceManager.GetString("DownloadingSetupFileInformation");
-            InstallingAppsAnywhereInformation = resourceManager.GetString("InstallingAppsAnywhereInformation");
+            InstallingJallaTiaInformation = resourceManager.GetString("InstallingJallaTiaInformation");
             VerifyingFileInformation = resourceManager.GetString("VerifyingFileInformation");
             InstallationCompleteMainState = resourceManager.GetString("InstallationCompleteMainState");
             InstallationCompleteInformation = resourceManager.GetString("InstallationCompleteInformation");
@@ -78,17 +78,17 @@ namespace ImprovedSetup.Language
         public string UpdatingMainState { get; set; }
         public string FinalizingUpdateInformation { get; internal set; }
         public string InitializingMainState { get; set; }
-        public string CheckingAppsAnywhereStatusMainState { get; set; }
-        public string CheckingAppsAnywhereStatusInformation { get; set; }
-        public string AppsAnywhereNotFoundInformation { get; set; }
+        public string CheckingJallaTiaStatusMainState { get; set; }
+        public string CheckingJallaTiaStatusInformation { get; set; }
+        public string JallaTiaNotFoundInformation { get; set; }
         public string CheckingForUpdateMainState { get; set; }
         public string UpdateAlreadyInProgressStateMainState { get; set; }
         public string UpdateAlreadyInProgressStateInformation { get; set; }
         public string UpdateAlreadyInProgressStateAdditionalInformation { get; set; }
         public string RunningUpdaterInformation { get; set; }
-        public string InstallingAppsAnywhereMainState { get; set; }
+        public string InstallingJallaTiaMainState { get; set; }
         public string DownloadingSetupFileInformation { get; set; }
-        public string InstallingAppsAnywhereInformation { get; set; }
+        public string InstallingJallaTiaInformation { get; set; }
         public string VerifyingFileInformation { get; set; }
         public string InstallationCompleteMainState { get; set; }
         public string InstallationCompleteInformation { get; set; }

@@ -14,5 +14,16 @@ namespace ImprovedSetup.Properties
                 return defaultInstance;
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://api.jallatia.example/")]
+        public string CentralApiUrl
+        {
+            get
+            {
+                return ((string)(this["CentralApiUrl"]));
+            }
+        }
     }
 }

@@ -7,6 +7,9 @@ using System.Threading.Tasks;
 
 namespace ImprovedSetup.Utilities.Http
 {
+    public delegate void ProgressChangedHandler(object sender, HttpClientEventArgs e);
+    public delegate void DownloadCompletedHandler();
+
     public class HttpClientFileDownloader : HttpClient
     {
         private string _DownloadUrl;

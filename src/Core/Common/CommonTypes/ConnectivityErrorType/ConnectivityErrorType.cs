@@ -1,0 +1,9 @@
+namespace ImprovedSetup.Core.Common.CommonTypes.ConnectivityErrorType
+{
+    public enum ConnectivityErrorType
+    {
+        NoConnection,
+        ConnectionLost,
+        InvalidInstituitonId
+    }
+}

@@ -1,0 +1,8 @@
+namespace ImprovedSetup.Core.Common.CommonTypes.SetupState
+{
+    public enum SetupState
+    {
+        Installing,
+        Updating
+    }
+}

@@ -1,0 +1,9 @@
+namespace ImprovedSetup.Core.CommonTypes.Logger
+{
+    public enum LogLevelType
+    {
+        Information,
+        Warning,
+        Error
+    }
+}
