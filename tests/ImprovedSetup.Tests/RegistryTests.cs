@@ -7,6 +7,7 @@ namespace ImprovedSetup.Tests
     /// <summary>
     /// Runs against Mono's file-backed registry, which MONO_REGISTRY_PATH points at a temporary folder.
     /// </summary>
+    [Collection("Registry and session")]
     public class RegistryTests
     {
         private static RegistryKey LocalMachine => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);

@@ -86,9 +86,10 @@ namespace ImprovedSetup.Utilities.Http
                 tokenSource = new CancellationTokenSource();
                 token = tokenSource.Token;
 
-                stream.ReadTimeout = (int)TimeSpan.FromMinutes(2.0).TotalMilliseconds;
+                // The delay times the read out: not every response stream takes a ReadTimeout.
+                int readTimeout = (int)TimeSpan.FromMinutes(2.0).TotalMilliseconds;
                 Task<int> readTask = stream.ReadAsync(buffer, offset, count);
-                Task taskTimeout = Task.Delay(stream.ReadTimeout, token);
+                Task taskTimeout = Task.Delay(readTimeout, token);
 
                 if (await Task.WhenAny(readTask, taskTimeout) == readTask)
                 {
