@@ -136,6 +136,7 @@ namespace ImprovedSetup
 
         public void Run()
         {
+            IgnoreCertificateErrorsHandler.AddServerCertificateValidationCallback();
             FileLock = File.Open(Assembly.GetExecutingAssembly().Location, FileMode.Open, FileAccess.Read, FileShare.Read);
             string CommandLineOption = string.Empty;
             if (App.Args != null && App.Args.Length > 0)
@@ -1314,6 +1315,7 @@ namespace ImprovedSetup
         private void CloseSetup()
         {
             Logger.LogInformation(this, "Closing Setup");
+            IgnoreCertificateErrorsHandler.RemoveServerCertificateValidationCallback();
             Session?.Dispose();
             DetachHandlers();
             FileLock?.Dispose();
@@ -1440,6 +1442,11 @@ namespace ImprovedSetup
 
         private async void OnDownloadProgressChanged(object sender, HttpClientEventArgs e)
         {
+            InvokeInGuiThread(() =>
+            {
+                Controller.IsProgressBarVisible = true;
+                Controller.ProgressValue = (int)(e.ProgressPercentage ?? 0);
+            });
         }
 
 

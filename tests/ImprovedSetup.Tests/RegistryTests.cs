@@ -1,5 +1,8 @@
 using ImprovedSetup.RegistryAccess;
+using ImprovedSetup.Utilities.Http;
 using Microsoft.Win32;
+using System.Net;
+using System.Net.Security;
 using Xunit;
 
 namespace ImprovedSetup.Tests
@@ -39,6 +42,49 @@ namespace ImprovedSetup.Tests
 
             Assert.Null(RegistryReader.ReadFromRegistry(RegistryConstants.ElmerixRegistryRoot, "InstitutionId"));
             Assert.Null(LocalMachine.OpenSubKey(RegistryConstants.ElmerixRegistryRoot));
+        }
+
+        [Fact]
+        public void IgnoreCertificateErrorsOnInstallsACallbackThatAcceptsCertificateErrors()
+        {
+            using (RegistryKey key = LocalMachine.CreateSubKey(RegistryConstants.ElmerixRegistryRoot))
+            {
+                key.SetValue(RegistryConstants.IgnoreCertificateErrors, "1");
+            }
+            try
+            {
+                IgnoreCertificateErrorsHandler.AddServerCertificateValidationCallback();
+                Assert.True(ServicePointManager.ServerCertificateValidationCallback(null, null, null, SslPolicyErrors.RemoteCertificateChainErrors));
+
+                IgnoreCertificateErrorsHandler.RemoveServerCertificateValidationCallback();
+                Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+            }
+            finally
+            {
+                LocalMachine.DeleteSubKeyTree(RegistryConstants.ElmerixRegistryRoot, false);
+            }
+        }
+
+        [Fact]
+        public void IgnoreCertificateErrorsOffOrMissingInstallsNothing()
+        {
+            using (RegistryKey key = LocalMachine.CreateSubKey(RegistryConstants.ElmerixRegistryRoot))
+            {
+                key.SetValue(RegistryConstants.IgnoreCertificateErrors, "0");
+            }
+            try
+            {
+                IgnoreCertificateErrorsHandler.AddServerCertificateValidationCallback();
+                Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+
+                LocalMachine.DeleteSubKeyTree(RegistryConstants.ElmerixRegistryRoot, false);
+                IgnoreCertificateErrorsHandler.AddServerCertificateValidationCallback();
+                Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
+            }
+            finally
+            {
+                LocalMachine.DeleteSubKeyTree(RegistryConstants.ElmerixRegistryRoot, false);
+            }
         }
     }
 }
