@@ -57,6 +57,11 @@ namespace ImprovedSetup.Tests
             }
         }
 
+        private static string FingerprintFileContent(string md5)
+        {
+            return File.ReadAllText(Path.Combine(DataFolder, InstallerName + "." + md5 + ".fingerprint-sha1")).Trim();
+        }
+
         [Fact]
         public async Task VersioningDataOfAKnownInstitutionComesFromItsHub()
         {
@@ -93,9 +98,8 @@ namespace ImprovedSetup.Tests
         {
             string md5 = InstallerMd5();
             Session.JallaTiaMSIDownloadUrl = prefix + InstallerName;
-            string expected = File.ReadAllText(Path.Combine(DataFolder, InstallerName + "." + md5 + ".fingerprint-sha1")).Trim();
 
-            Assert.Equal(expected, await hubClient.RetrieveThumbprintFromCDN(md5));
+            Assert.Equal(FingerprintFileContent(md5), await hubClient.RetrieveThumbprintFromCDN(md5));
             Assert.Null(await hubClient.RetrieveThumbprintFromCDN("00000000000000000000000000000000"));
         }
 
@@ -103,9 +107,8 @@ namespace ImprovedSetup.Tests
         public async Task ThumbprintComesFromTheCentralApiForTheFilesHash()
         {
             string md5 = InstallerMd5();
-            string expected = File.ReadAllText(Path.Combine(DataFolder, InstallerName + "." + md5 + ".fingerprint-sha1")).Trim();
 
-            Assert.Equal(expected, await hubClient.RetrieveThumbprintForFile(md5));
+            Assert.Equal(FingerprintFileContent(md5), await hubClient.RetrieveThumbprintForFile(md5));
             Assert.Null(await hubClient.RetrieveThumbprintForFile("00000000000000000000000000000000"));
         }
 
