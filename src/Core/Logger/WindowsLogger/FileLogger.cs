@@ -12,13 +12,12 @@ namespace ImprovedSetup.Core.Logger.WindowsLogger
     public class FileLogger : ILogger
     {
         private readonly object writeLock = new object();
+        private readonly string logFilePath;
 
         public FileLogger(string logFilePath)
         {
-            LogFilePath = logFilePath;
+            this.logFilePath = logFilePath;
         }
-
-        public string LogFilePath { get; }
 
         public void LogInformation(object sender, string message)
         {
@@ -45,7 +44,7 @@ namespace ImprovedSetup.Core.Logger.WindowsLogger
             string line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] {sender?.GetType().Name}: {message}{Environment.NewLine}";
             lock (writeLock)
             {
-                File.AppendAllText(LogFilePath, line);
+                File.AppendAllText(logFilePath, line);
             }
         }
     }
