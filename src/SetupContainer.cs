@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
@@ -157,6 +158,7 @@ namespace ImprovedSetup
                 {
                     Logger.LogError(this, "Another instance of setup is running. Setup will exit.");
                     WpfApplication.Current.Shutdown();
+                    return;
                 }
             }
 
@@ -322,6 +324,7 @@ namespace ImprovedSetup
                         InvokeInGuiThread(Controller.SetUpdatingState);
                         KillUpdater();
                         InvokeInGuiThread(Controller.SetUpdateErrorState);
+                        return;
                     }
 
                     Thread.Sleep(500);
@@ -1286,6 +1289,18 @@ namespace ImprovedSetup
             {
                 string TargetFolder = Environment.GetEnvironmentVariable("temp", EnvironmentVariableTarget.Machine) + "\\elmerix";
                 Directory.CreateDirectory(TargetFolder);
+
+                // Only administrators and the system may write to the folder, so that the verified installer cannot be swapped
+                // before msiexec runs it; a folder that another user made is taken over, or the copy fails.
+                DirectorySecurity adminsOnlySecurity = new DirectorySecurity();
+                adminsOnlySecurity.SetAccessRuleProtection(true, false);
+                adminsOnlySecurity.SetOwner(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null));
+                foreach (WellKnownSidType sidType in new[] { WellKnownSidType.BuiltinAdministratorsSid, WellKnownSidType.LocalSystemSid })
+                {
+                    adminsOnlySecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sidType, null), FileSystemRights.FullControl,
+                        InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+                }
+                Directory.SetAccessControl(TargetFolder, adminsOnlySecurity);
                 DirectoryInfo dirInfo = new DirectoryInfo(TargetFolder);
 
                 foreach (FileInfo file in dirInfo.GetFiles())
@@ -1467,7 +1482,7 @@ namespace ImprovedSetup
             {
                 Logger.LogInformation(this, "Saving versioning request in the session.");
                 Session.UpgradeResponse = e.VersioningData;
-                Core.Session.Session.LatestVersion = Session.UpgradeResponse.ResponseData.AppManager.LatestVersion;
+                Core.Session.Session.LatestVersion = Session.UpgradeResponse.ResponseData?.AppManager?.LatestVersion;
                 await Task.Delay(100);
                 await CheckJallaTiaInstallationStatus();
             }

@@ -10,6 +10,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -137,6 +138,21 @@ namespace ImprovedSetup.Tests
             Assert.Equal(progress.OrderBy(p => p), progress);
             Assert.True(progress.Last() <= 100);
             File.Delete(destination);
+        }
+
+        [Fact]
+        public async Task DownloadCancelledDuringTheBodyStopsAndDoesNotComplete()
+        {
+            bool completed = false;
+            using (var tokenSource = new CancellationTokenSource())
+            using (var downloader = new HttpClientFileDownloader(prefix + InstallerName, Path.GetTempFileName(), "JallaTia"))
+            {
+                downloader.ProgressChanged += (sender, e) => tokenSource.Cancel();
+                downloader.DownloadCompleted += () => completed = true;
+
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => downloader.StartDownload(tokenSource.Token));
+            }
+            Assert.False(completed);
         }
 
         [Fact]

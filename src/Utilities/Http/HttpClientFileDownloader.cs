@@ -39,7 +39,8 @@ namespace ImprovedSetup.Utilities.Http
             _DownloadUrl = downloadUrl;
             _DestinationFilePath = destinationFilePath;
 
-            DefaultRequestHeaders.UserAgent.TryParseAdd(UserAgentContent);
+            if (DefaultRequestHeaders.UserAgent.Count == 0)
+                DefaultRequestHeaders.UserAgent.TryParseAdd(UserAgentContent);
 
             using (HttpResponseMessage response = await this.GetAsync(_DownloadUrl, HttpCompletionOption.ResponseHeadersRead))
             {
@@ -49,7 +50,8 @@ namespace ImprovedSetup.Utilities.Http
 
         public async Task StartDownload()
         {
-            DefaultRequestHeaders.UserAgent.TryParseAdd(UserAgentContent);
+            if (DefaultRequestHeaders.UserAgent.Count == 0)
+                DefaultRequestHeaders.UserAgent.TryParseAdd(UserAgentContent);
 
             using (HttpResponseMessage response = await this.GetAsync(_DownloadUrl, HttpCompletionOption.ResponseHeadersRead))
             {
@@ -59,15 +61,16 @@ namespace ImprovedSetup.Utilities.Http
 
         public async Task StartDownload(CancellationToken cancellationToken)
         {
-            DefaultRequestHeaders.UserAgent.TryParseAdd(UserAgentContent);
+            if (DefaultRequestHeaders.UserAgent.Count == 0)
+                DefaultRequestHeaders.UserAgent.TryParseAdd(UserAgentContent);
 
             using (HttpResponseMessage response = await this.GetAsync(_DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
             {
-                await DownloadFileFromHttpResponseMessage(response);
+                await DownloadFileFromHttpResponseMessage(response, cancellationToken);
             }
         }
 
-        private async Task DownloadFileFromHttpResponseMessage(HttpResponseMessage response)
+        private async Task DownloadFileFromHttpResponseMessage(HttpResponseMessage response, CancellationToken cancellationToken = default(CancellationToken))
         {
             response.EnsureSuccessStatusCode();
 
@@ -75,11 +78,11 @@ namespace ImprovedSetup.Utilities.Http
 
             using (var contentStream = await response.Content.ReadAsStreamAsync())
             {
-                await ProcessContentStream(totalBytes, contentStream);
+                await ProcessContentStream(totalBytes, contentStream, cancellationToken);
             }
         }
 
-        private async Task<int> ReadAsyncWithTimeout(Stream stream, byte[] buffer, int offset, int count)
+        private async Task<int> ReadAsyncWithTimeout(Stream stream, byte[] buffer, int offset, int count, CancellationToken cancellationToken)
         {
             if (stream.CanRead)
             {
@@ -88,7 +91,7 @@ namespace ImprovedSetup.Utilities.Http
 
                 // The delay times the read out: not every response stream takes a ReadTimeout.
                 int readTimeout = (int)TimeSpan.FromMinutes(2.0).TotalMilliseconds;
-                Task<int> readTask = stream.ReadAsync(buffer, offset, count);
+                Task<int> readTask = stream.ReadAsync(buffer, offset, count, cancellationToken);
                 Task taskTimeout = Task.Delay(readTimeout, token);
 
                 if (await Task.WhenAny(readTask, taskTimeout) == readTask)
@@ -103,7 +106,7 @@ namespace ImprovedSetup.Utilities.Http
                 throw new NotSupportedException("Stream is not Readable");
         }
 
-        private async Task ProcessContentStream(long? totalDownloadSize, Stream contentStream)
+        private async Task ProcessContentStream(long? totalDownloadSize, Stream contentStream, CancellationToken cancellationToken)
         {
             long totalBytesRead = 0L;
             long readCount = 0L;
@@ -114,7 +117,7 @@ namespace ImprovedSetup.Utilities.Http
             {
                 do
                 {
-                    var bytesRead = await ReadAsyncWithTimeout(contentStream, buffer, 0, buffer.Length);
+                    var bytesRead = await ReadAsyncWithTimeout(contentStream, buffer, 0, buffer.Length, cancellationToken);
                     
                     if (bytesRead == 0)
                     {
@@ -122,7 +125,7 @@ namespace ImprovedSetup.Utilities.Http
                     }
                     else
                     {
-                        await fileStream.WriteAsync(buffer, 0, bytesRead);
+                        await fileStream.WriteAsync(buffer, 0, bytesRead, cancellationToken);
 
                         totalBytesRead += bytesRead;
                         readCount += 1;

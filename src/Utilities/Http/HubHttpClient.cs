@@ -327,10 +327,10 @@ namespace ImprovedSetup.Utilities.Http
             if (!string.IsNullOrEmpty(baseUrl) && !baseUrl.EndsWith(@"/"))
             {
                 baseUrl += @"/";
-                // For offline activation we want to store this so we no longer depend upon the filename for onward MSI downloads
-                // Particularly important for when the NewInstaller is being cached and central updates are not available.
-                Core.Session.Session.NewBaseURL = baseUrl;
             }
+            // For offline activation we want to store this so we no longer depend upon the filename for onward MSI downloads
+            // Particularly important for when the NewInstaller is being cached and central updates are not available.
+            Core.Session.Session.NewBaseURL = baseUrl;
 
             return baseUrl;
         }

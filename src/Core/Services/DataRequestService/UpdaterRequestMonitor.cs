@@ -218,13 +218,13 @@ namespace ImprovedSetup.Core.Services.DataRequestService
             const string Success = "0";
             string ackToSent = Success;
 
-            byte[] receivedData = AesCrypto.AesDecrypt(Convert.FromBase64String(pMessage), System.Text.UTF8Encoding.UTF8.GetBytes("AES_KEY_PLACEHOLDER"));
-            string receivedDataStr = System.Text.UTF8Encoding.UTF8.GetString(receivedData);
-            MemoryStream ms = new MemoryStream(System.Text.UnicodeEncoding.Unicode.GetBytes(receivedDataStr));
-            JsonSetupCommands setupCommands = (JsonSetupCommands)new DataContractJsonSerializer(typeof(JsonSetupCommands)).ReadObject(ms);
-
-            if (pMessage.Length > 0)
+            if (!string.IsNullOrEmpty(pMessage))
             {
+                byte[] receivedData = AesCrypto.AesDecrypt(Convert.FromBase64String(pMessage), System.Text.UTF8Encoding.UTF8.GetBytes("AES_KEY_PLACEHOLDER"));
+                string receivedDataStr = System.Text.UTF8Encoding.UTF8.GetString(receivedData);
+                MemoryStream ms = new MemoryStream(System.Text.UnicodeEncoding.Unicode.GetBytes(receivedDataStr));
+                JsonSetupCommands setupCommands = (JsonSetupCommands)new DataContractJsonSerializer(typeof(JsonSetupCommands)).ReadObject(ms);
+
                 Logger.LogInformation(this, "Received and parsing pipe message: " + receivedDataStr);
 
                 if (!string.IsNullOrEmpty(setupCommands.ShowErrorMessage) && ShowErrorMessage(setupCommands.ShowErrorMessage))
