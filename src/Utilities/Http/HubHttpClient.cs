@@ -122,11 +122,10 @@ namespace ImprovedSetup.Utilities.Http
         {
             // Get Central API Url
             var centralVersioningApiUrl = CentralApiConfig.CentralApiUrl;
-            var endpoint = THUMBPRINT_ENDPOINT;
-            
+
             Logger.LogInformation(this, "Sending thumbprint request to central api.");
 
-            var url = CombineUrlParts(centralVersioningApiUrl, endpoint);
+            var url = CombineUrlParts(centralVersioningApiUrl, THUMBPRINT_ENDPOINT);
             string thumbprint = null;
 
             //- Setup Thumbprint Request
@@ -182,7 +181,7 @@ namespace ImprovedSetup.Utilities.Http
 
         #region PRIVATE METHODS
 
-        private string PrapareMessageForSending(object message)
+        private string PrepareMessageForSending(object message)
         {
             // Serialize json string
             var rawMessageData= JsonSerializer.Serialize(message);
@@ -200,7 +199,7 @@ namespace ImprovedSetup.Utilities.Http
                 // Fill request form
                 var contentPair = new FormUrlEncodedContent(new Dictionary<string, string>()
                 {
-                    {Message, PrapareMessageForSending(request)}
+                    {Message, PrepareMessageForSending(request)}
                 });
 
                 HttpResponseMessage response = new HttpResponseMessage();
@@ -272,7 +271,7 @@ namespace ImprovedSetup.Utilities.Http
             var toSendToServer = new JsonInstitutionInformationRequest();
             toSendToServer.InstitutionRequest.RequestData.InstitutionId = institutionId;
 
-            //- Send Versioning Request
+            //- Send Institution Information Request
             ResponseWrapperClass<JsonInstitutionInformationResponse> institutionInformation = null;
             try
             {
@@ -304,11 +303,11 @@ namespace ImprovedSetup.Utilities.Http
 
             var encryptedInstitutionInformation = UTF8Encoding.UTF8.GetBytes(institutionInformation.RawResponse);
 
-            var encryptedVersionData = JsonSerializer.DeserializeResponse<JsonInstitutionInformationResponse<string>>
+            var encryptedInstitutionData = JsonSerializer.DeserializeResponse<JsonInstitutionInformationResponse<string>>
                     (encryptedInstitutionInformation).InstitutionResponse.ResponseData;
 
             var decryptedInstitutionInformation = AesCrypto.AesDecrypt(
-                    Convert.FromBase64String(encryptedVersionData), 
+                    Convert.FromBase64String(encryptedInstitutionData), 
                     UTF8Encoding.UTF8.GetBytes("AES_KEY_PLACEHOLDER"));
 
             Logger.LogInformation(this, "Decrypted success response data is: " + UTF8Encoding.UTF8.GetString(decryptedInstitutionInformation));
@@ -389,8 +388,8 @@ namespace ImprovedSetup.Utilities.Http
                 Logger.LogInformation(this, "Decrypted success response data is: " + UTF8Encoding.UTF8.GetString(decryptedVersionInformation));
 
 
-                var newClient = JsonSerializer.DeserializeResponse<JsonUpgradeResponseData>(decryptedVersionInformation);
-                upgradeResponse.Response.VersionData.ResponseData = newClient;
+                var upgradeResponseData = JsonSerializer.DeserializeResponse<JsonUpgradeResponseData>(decryptedVersionInformation);
+                upgradeResponse.Response.VersionData.ResponseData = upgradeResponseData;
 
                 return upgradeResponse.Response.VersionData;
 
@@ -405,9 +404,9 @@ namespace ImprovedSetup.Utilities.Http
 
         private string CombineUrlParts(string basePath, string endpointPath)
         {
-            var baseUrlAnsi = basePath.TrimEnd('/');
-            var updateUrlAnsi = endpointPath.TrimStart('/');
-            return baseUrlAnsi + '/' + updateUrlAnsi;
+            var trimmedBasePath = basePath.TrimEnd('/');
+            var trimmedEndpointPath = endpointPath.TrimStart('/');
+            return trimmedBasePath + '/' + trimmedEndpointPath;
         }
 
         #endregion
