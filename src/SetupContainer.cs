@@ -142,9 +142,9 @@ namespace ImprovedSetup
             string CommandLineOption = string.Empty;
             if (App.Args != null && App.Args.Length > 0)
             {
-                foreach (string commandElements in App.Args)
+                foreach (string commandElement in App.Args)
                 {
-                    CommandLineOption += " " + commandElements;
+                    CommandLineOption += " " + commandElement;
                 }
             }
 
@@ -243,14 +243,14 @@ namespace ImprovedSetup
 
         private bool IsValidUpdateArgs()
         {
-            Regex RgxUrl = new Regex(@"^(\-update\;version\=)\d{1,4}\.\d{1,4}\.\d{1,4}(\.\d{1,4})?\;baseurl\=\S+\;$"); //-update;version=x.x.x.x;baseurl=url;
-            return RgxUrl.IsMatch(Session.CommandLineArguments[0]);
+            Regex argsRegex = new Regex(@"^(\-update\;version\=)\d{1,4}\.\d{1,4}\.\d{1,4}(\.\d{1,4})?\;baseurl\=\S+\;$"); //-update;version=x.x.x.x;baseurl=url;
+            return argsRegex.IsMatch(Session.CommandLineArguments[0]);
         }
 
         private bool IsValidInstallArgs()
         {
-            Regex RgxUrl = new Regex(@"^(\-install\;version\=)(\d{1,4}\.\d{1,4}\.\d{1,4}(\.\d{1,4})?)?\;$"); //-install;version=x.x.x.x;
-            return RgxUrl.IsMatch(Session.CommandLineArguments[0]);
+            Regex argsRegex = new Regex(@"^(\-install\;version\=)(\d{1,4}\.\d{1,4}\.\d{1,4}(\.\d{1,4})?)?\;$"); //-install;version=x.x.x.x;
+            return argsRegex.IsMatch(Session.CommandLineArguments[0]);
         }
 
         private void GetLatestVersionAndBaseUrlFromArgs()
@@ -521,7 +521,7 @@ namespace ImprovedSetup
                     case 3010:
                         break;
                     default:
-                        Process uninstallProcess2 = new Process()
+                        Process newServiceUpdaterUninstallProcess = new Process()
                         {
                             StartInfo =
                             {
@@ -529,9 +529,9 @@ namespace ImprovedSetup
                                 Arguments = @"/x " + NewServiceUpdaterProductCode + @" /qn /norestart"
                             }
                         };
-                        uninstallProcess2.Start();
-                        uninstallProcess2.WaitForExit();
-                        exitCodeValue = uninstallProcess2.ExitCode;
+                        newServiceUpdaterUninstallProcess.Start();
+                        newServiceUpdaterUninstallProcess.WaitForExit();
+                        exitCodeValue = newServiceUpdaterUninstallProcess.ExitCode;
                         break;
                 }
 
@@ -542,7 +542,7 @@ namespace ImprovedSetup
                     case 3010:
                         break;
                     default:
-                        Process uninstallProcess3 = new Process()
+                        Process oldServiceUpdaterUninstallProcess = new Process()
                         {
                             StartInfo =
                             {
@@ -550,9 +550,9 @@ namespace ImprovedSetup
                                 Arguments = @"/x " + OldServiceUpdaterProductCode + @" /qn /norestart"
                             }
                         };
-                        uninstallProcess3.Start();
-                        uninstallProcess3.WaitForExit();
-                        exitCodeValue = uninstallProcess3.ExitCode;
+                        oldServiceUpdaterUninstallProcess.Start();
+                        oldServiceUpdaterUninstallProcess.WaitForExit();
+                        exitCodeValue = oldServiceUpdaterUninstallProcess.ExitCode;
                         break;
                 }
 
@@ -649,8 +649,8 @@ namespace ImprovedSetup
                     if (Regex.IsMatch(Core.Session.Session.ThisFileName, @"^[\S\s]*\[[^\]]*\][\S\s]*$"))
                     {
                         int startIndex = Core.Session.Session.ThisFileName.IndexOf('[') + 1;
-                        int endIndex = Core.Session.Session.ThisFileName.IndexOf(']') - startIndex;
-                        institutionId = Core.Session.Session.ThisFileName.Substring(startIndex, endIndex);
+                        int length = Core.Session.Session.ThisFileName.IndexOf(']') - startIndex;
+                        institutionId = Core.Session.Session.ThisFileName.Substring(startIndex, length);
                         Logger.LogInformation(this, "Institution ID extracted from file name: " + institutionId);
                     }
                     else
@@ -818,7 +818,7 @@ namespace ImprovedSetup
             }
         }
 
-        private string BuildJallaTiaClientUrlFromVersioniningData()
+        private string BuildJallaTiaClientUrlFromVersioningData()
         {
             Logger.LogInformation(this, "Building donwload URL for the latest version");
             string version = Core.Session.Session.LatestVersion;
@@ -1004,7 +1004,7 @@ namespace ImprovedSetup
                 {
                     if (!string.IsNullOrEmpty(Core.Session.Session.InstitutionID))
                     {
-                        string downloadUrl = BuildJallaTiaClientUrlFromVersioniningData();
+                        string downloadUrl = BuildJallaTiaClientUrlFromVersioningData();
                         Core.Session.Session.JallaTiaMSIDownloadUrl = downloadUrl;
                         Core.Session.Session.JallaTiaDownloadedFileName = downloadUrl.Substring(downloadUrl.LastIndexOf('/') + 1);
 
@@ -1364,14 +1364,14 @@ namespace ImprovedSetup
             UpdaterSuccessfullyClosed -= OnUpdaterDisposed;
         }
 
-        private void AlertVersioningDataAquired(JsonUpgradeResponse versionigData, bool institutionIdExists, bool skipLauncherInstaller)
+        private void AlertVersioningDataAquired(JsonUpgradeResponse versioningData, bool institutionIdExists, bool skipLauncherInstaller)
         {
             if (VersioningDataAquired != null)
             {
                 var eventArgs = new VersioningDataAquiredEventArgs();
-                if (institutionIdExists && versionigData != null)
+                if (institutionIdExists && versioningData != null)
                 {
-                    eventArgs.VersioningData = versionigData;
+                    eventArgs.VersioningData = versioningData;
                     eventArgs.Status = VersioningDataAquiredStatus.Success;
                 }
                 else if(!institutionIdExists)
