@@ -121,7 +121,7 @@ namespace ImprovedSetup
                 Controller.SetSetupViewVisibility(true);
 
                 // Set the DataContext for each view.
-                (SetupWindow.GetSetupView(nameof(SetupView)) as SetupView).DataContext = Controller;
+                SetupWindow.GetSetupView(nameof(SetupView)).DataContext = Controller;
 
                 SetupWindow.Show();
 
@@ -821,9 +821,7 @@ namespace ImprovedSetup
         private string BuildJallaTiaClientUrlFromVersioningData()
         {
             Logger.LogInformation(this, "Building donwload URL for the latest version");
-            string version = Core.Session.Session.LatestVersion;
-            Core.Session.Session.LatestVersion = version;
-            return JallaTiaCdnUrl + version + "/" + AaClientInstallerMsiNameX64;
+            return JallaTiaCdnUrl + Core.Session.Session.LatestVersion + "/" + AaClientInstallerMsiNameX64;
         }
 
         private string DownloadSetupFile()
@@ -972,8 +970,7 @@ namespace ImprovedSetup
         {
             WindowsIdentity identity = WindowsIdentity.GetCurrent();
             WindowsPrincipal principal = new WindowsPrincipal(identity);
-            bool hasAdministrativeRight = principal.IsInRole(WindowsBuiltInRole.Administrator);
-            return hasAdministrativeRight;
+            return principal.IsInRole(WindowsBuiltInRole.Administrator);
         }
 
         private async Task BeginSetupProcedure()

@@ -6,11 +6,7 @@ namespace ImprovedSetup.RegistryAccess
     {
         public static string ReadFromRegistry(string key, string value)
         {
-            string keyValue = null;
-
-            keyValue = Read(RegistryHive.LocalMachine, key, value);
-
-            return keyValue;
+            return Read(RegistryHive.LocalMachine, key, value);
         }
 
         private static string Read(RegistryHive root, string key, string property)

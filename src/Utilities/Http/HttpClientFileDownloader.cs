@@ -90,9 +90,8 @@ namespace ImprovedSetup.Utilities.Http
                 token = tokenSource.Token;
 
                 // The delay times the read out: not every response stream takes a ReadTimeout.
-                int readTimeout = (int)TimeSpan.FromMinutes(2.0).TotalMilliseconds;
                 Task<int> readTask = stream.ReadAsync(buffer, offset, count, cancellationToken);
-                Task taskTimeout = Task.Delay(readTimeout, token);
+                Task taskTimeout = Task.Delay(TimeSpan.FromMinutes(2.0), token);
 
                 if (await Task.WhenAny(readTask, taskTimeout) == readTask)
                 {

@@ -155,8 +155,7 @@ namespace ImprovedSetup.Core.Services.DataRequestService
                     var clientProcId = GetNamedPipeClientProcId(pipeServer);
                     var clientExecutableProposedPathAA = Path.Combine(ProgramFilesFolder, CompanyName, ProductName, AaUpdaterExeName);
                     var clientExecutableProposedPathEU = Path.Combine(ProgramFilesFolder, CompanyName, ExternalUpdaterDirName, ExternalUpdaterExeName);
-                    string clientExecutablePath = string.Empty;
-                    clientExecutablePath = Process.GetProcessById((int)clientProcId).MainModule.FileName;
+                    string clientExecutablePath = Process.GetProcessById((int)clientProcId).MainModule.FileName;
 
                     Logger.LogInformation(this, "Received from " + clientExecutablePath);
 
