@@ -257,7 +257,7 @@ namespace ImprovedSetup
         {
             string[] versionAndBaseUrl = Session.CommandLineArguments[0].Split(';');
             string newVersion = versionAndBaseUrl[1].Substring(versionAndBaseUrl[1].IndexOf("=") + 1);
-            Core.Session.Session.NewBaseURL = versionAndBaseUrl[2].Substring(versionAndBaseUrl[1].IndexOf("=") + 1);
+            Core.Session.Session.NewBaseURL = versionAndBaseUrl[2].Substring(versionAndBaseUrl[2].IndexOf("=") + 1);
             Core.Session.Session.LatestVersion = newVersion;
         }
 
