@@ -17,7 +17,7 @@ using Xunit;
 namespace ImprovedSetup.Tests
 {
     /// <summary>
-    /// The versioning, thumbprint and download jobs, through HubHttpClient and HttpClientFileDownloader
+    /// The versioning, thumbprint and download requests, through HubHttpClient and HttpClientFileDownloader
     /// against the stand-in of stubs/HubServer on a free loopback port.
     /// </summary>
     [Collection("Registry and session")]
