@@ -25,6 +25,7 @@ namespace ImprovedSetup.Utilities.Http
         public HttpClientFileDownloader()
         {
             UserAgentContent = ProductInformation.GetHttpHeaderUserAgentContent();
+            DefaultRequestHeaders.UserAgent.TryParseAdd(UserAgentContent);
         }
 
         public HttpClientFileDownloader(string downloadUrl, string destinationFilePath, string appName)
@@ -32,15 +33,13 @@ namespace ImprovedSetup.Utilities.Http
             _DownloadUrl = downloadUrl;
             _DestinationFilePath = destinationFilePath;
             UserAgentContent = ProductInformation.GetHttpHeaderUserAgentContent();
+            DefaultRequestHeaders.UserAgent.TryParseAdd(UserAgentContent);
         }
 
         public async Task StartDownload(string downloadUrl, string destinationFilePath)
         {
             _DownloadUrl = downloadUrl;
             _DestinationFilePath = destinationFilePath;
-
-            if (DefaultRequestHeaders.UserAgent.Count == 0)
-                DefaultRequestHeaders.UserAgent.TryParseAdd(UserAgentContent);
 
             using (HttpResponseMessage response = await this.GetAsync(_DownloadUrl, HttpCompletionOption.ResponseHeadersRead))
             {
@@ -50,9 +49,6 @@ namespace ImprovedSetup.Utilities.Http
 
         public async Task StartDownload()
         {
-            if (DefaultRequestHeaders.UserAgent.Count == 0)
-                DefaultRequestHeaders.UserAgent.TryParseAdd(UserAgentContent);
-
             using (HttpResponseMessage response = await this.GetAsync(_DownloadUrl, HttpCompletionOption.ResponseHeadersRead))
             {
                 await DownloadFileFromHttpResponseMessage(response);
@@ -61,9 +57,6 @@ namespace ImprovedSetup.Utilities.Http
 
         public async Task StartDownload(CancellationToken cancellationToken)
         {
-            if (DefaultRequestHeaders.UserAgent.Count == 0)
-                DefaultRequestHeaders.UserAgent.TryParseAdd(UserAgentContent);
-
             using (HttpResponseMessage response = await this.GetAsync(_DownloadUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
             {
                 await DownloadFileFromHttpResponseMessage(response, cancellationToken);
